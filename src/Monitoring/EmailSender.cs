@@ -23,7 +23,7 @@ namespace Monitoring
             try
             {
                 MimeMessage message = new MimeMessage();
-                message.From.Add(new MailboxAddress(Labels.e(), settings.C()));
+                message.From.Add(new MailboxAddress(Labels.e(), settings.GetFrom()));
                 // Parse throws on a malformed address, which aborts the whole send through the
                 // catch below.
                 foreach (string recipient in recipients) message.To.Add(MailboxAddress.Parse(recipient));
@@ -32,15 +32,15 @@ namespace Monitoring
                 message.Body = builder.ToMessageBody();
 
                 using var client = new MailKit.Net.Smtp.SmtpClient();
-                if (settings.a() == Labels.bs())
+                if (settings.GetMode() == Labels.bs())
                 {
                     // Port 465 needs TLS from the first byte; any other port is upgraded with
                     // STARTTLS, which fails if the server does not offer it.
-                    if (settings.b() == 465) client.Connect(settings.B(), settings.b(), SecureSocketOptions.SslOnConnect);
-                    else client.Connect(settings.B(), settings.b(), SecureSocketOptions.StartTls);
-                    client.Authenticate(settings.c(), settings.D());
+                    if (settings.GetPort() == 465) client.Connect(settings.GetServer(), settings.GetPort(), SecureSocketOptions.SslOnConnect);
+                    else client.Connect(settings.GetServer(), settings.GetPort(), SecureSocketOptions.StartTls);
+                    client.Authenticate(settings.GetUser(), settings.GetPassword());
                 }
-                else client.Connect(settings.B(), settings.b(), SecureSocketOptions.None);
+                else client.Connect(settings.GetServer(), settings.GetPort(), SecureSocketOptions.None);
 
                 client.Send(message);
                 // Passing true sends QUIT so the server closes the session cleanly.

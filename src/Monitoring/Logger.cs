@@ -26,7 +26,7 @@ internal static class Logger
             if (File.Exists(path) && new FileInfo(path).Length > 5_242_880)
             {
                 var lines = File.ReadAllLines(path);
-                File.WriteAllLines(path, lines[^Math.Min(500, lines.Length)..]);
+                File.WriteAllLines(path, lines.Skip(lines.Length - Math.Min(500, lines.Length)));
             }
         }
         catch { }

@@ -166,7 +166,7 @@ namespace Monitoring
             entry.SetLastChecked(now);
             entry.SetKind(status);
             entry.SetChildren(checks);
-            entry.SetChildren(problems);
+            entry.SetTags(problems);
             entry.SetIsEnabled(config.EmailEnabled);
             entry.SetAliases(config.Emails);
             entry.Owner = config.AlertInterval;
@@ -429,7 +429,7 @@ namespace Monitoring
             entry.SetLastChecked(now);
             entry.SetKind(status);
             entry.SetChildren(checks);
-            entry.SetChildren(problems);
+            entry.SetTags(problems);
             entry.SetIsEnabled(config.EmailEnabled);
             entry.SetAliases(config.Emails);
             entry.Owner = config.AlertInterval;

@@ -35,7 +35,7 @@ namespace Monitoring
                 else
                 {
                     // A license limit of zero or below is treated as the default limit of 5.
-                    limit = ((license.E() <= 0) ? 5 : license.E());
+                    limit = ((license.GetMaxServers() <= 0) ? 5 : license.GetMaxServers());
                     // Limits of 5 or less show the limit notice instead of an expiry date, even
                     // when an expiry is present.
                     if (limit <= 5)
@@ -139,7 +139,7 @@ namespace Monitoring
             // propagates from here.
             LicenseInfo license = LicenseManager.LoadLicense();
             // Zero, negative or missing limits become 5, matching the rule in BuildLicenseNotice.
-            int limit = ((license?.E() > 0) ? license.E() : 5);
+            int limit = ((license?.GetMaxServers() > 0) ? license.GetMaxServers() : 5);
             // The limit notice shows only on the default-sized tier once the entry count reaches
             // the limit; for example, 5 entries with limit 5 show it.
             string limitNotice = ((limit <= 5 && totalCount >= limit) ? $"{Labels.Ey()}{limit}{Labels.EZ()}" : Labels.b());

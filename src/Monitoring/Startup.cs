@@ -98,13 +98,13 @@ namespace Monitoring
                         else
                         {
                             SettingsRegistry.ShowError("DradaFen", "❌ חיבור לשרת ההרשאות נכשל.\n\nאנא ודא חיבור אינטרנט ונסה שוב.");
-                            licenseKey = SettingsRegistry.Read(REGISTRY_KEY) ?? "";
+                            licenseKey = LicenseKeyStore.Read(REGISTRY_KEY) ?? "";
                         }
                     }
                     catch (WebException)
                     {
                         SettingsRegistry.ShowError("DradaFen", "❌ שגיאת תקשורת עם שרת ההרשאות.\n\nאנא ודא חיבור אינטרנט ונסה שוב.");
-                        licenseKey = SettingsRegistry.Read(REGISTRY_KEY) ?? "";
+                        licenseKey = LicenseKeyStore.Read(REGISTRY_KEY) ?? "";
                     }
                     if (string.IsNullOrEmpty(licenseKey))
                         return;

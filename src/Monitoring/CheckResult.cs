@@ -1,0 +1,36 @@
+namespace Monitoring
+{
+    /// <summary>
+    /// The outcome of one monitor: its name, the message shown for it and its severity.
+    /// </summary>
+    internal class CheckResult
+    {
+        private readonly string name;
+
+        private readonly string message;
+
+        private readonly string severity;
+
+        public CheckResult(string name, string message, string severity)
+        {
+            this.name = name;
+            this.message = message;
+            this.severity = severity;
+        }
+
+        public string A()
+        {
+            return name;
+        }
+
+        public string a()
+        {
+            return message;
+        }
+
+        public string B()
+        {
+            return severity;
+        }
+    }
+}
