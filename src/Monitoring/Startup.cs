@@ -388,7 +388,7 @@ namespace Monitoring
 
                 var smtp = ConfigSerializer.LoadAppSettings(opt).Smtp;
                 var m = new MailSettings(
-                    string.IsNullOrEmpty(smtp.Mode) ? "relay" : smtp.Mode,
+                    string.IsNullOrEmpty(smtp.Mode) ? Labels.bs() : smtp.Mode,
                     string.IsNullOrEmpty(smtp.Server) ? SMTP_SERVER : smtp.Server,
                     smtp.Port > 0 ? smtp.Port : SMTP_PORT,
                     string.IsNullOrEmpty(smtp.From) ? SMTP_FROM : smtp.From,
@@ -517,7 +517,7 @@ namespace Monitoring
                         }
                     }
                 }
-                else if (r.GetKind() == "UP" || r.GetKind() == "OK")
+                else if (r.GetKind() == Labels.aU())
                 {
                     stats.Remove(k);
                     sentAlerts.Remove(kAlert);
@@ -876,14 +876,14 @@ namespace Monitoring
 
                         var cfgTest = ConfigSerializer.LoadAppSettings(settingsPath).Smtp;
                         var mx = new MailSettings(
-                            string.IsNullOrEmpty(cfgTest.Mode) ? "relay" : cfgTest.Mode,
+                            string.IsNullOrEmpty(cfgTest.Mode) ? Labels.bs() : cfgTest.Mode,
                             string.IsNullOrEmpty(cfgTest.Server) ? SMTP_SERVER : cfgTest.Server,
                             cfgTest.Port>0 ? cfgTest.Port : SMTP_PORT,
                             string.IsNullOrEmpty(cfgTest.From) ? SMTP_FROM : cfgTest.From,
                             string.IsNullOrEmpty(cfgTest.User) ? SMTP_USER : cfgTest.User,
                             string.IsNullOrEmpty(cfgTest.Pass) ? SMTP_PASS : cfgTest.Pass
                         );
-                        bool relay = mx.GetMode() == "relay";
+                        bool relay = mx.GetMode() == Labels.bs();
 
                         var sb = new StringBuilder();
                         sb.AppendLine($"[{DateTime.Now:HH:mm:ss}] מנסה Relay...");
