@@ -162,18 +162,21 @@ namespace DradaFen.Tests
         [Fact]
         public void CertificateRoutesReportTheMissingHost()
         {
-            File.Delete(BaseFile("AIT_Options.json"));
+            var options = new HttpSettings();
+            options.SetPort(8443);
+            ConfigSerializer.SaveServerSettings(BaseFile("AIT_Options.json"), options);
             var (_, _, _, installed) = CertificateManager.GetCertificateInfo();
             using (var doc = JsonDocument.Parse(web.Text(web.Send("GET", "/api/cert"))))
             {
                 Assert.Equal(installed, doc.RootElement.GetProperty("installed").GetBoolean());
-                Assert.Equal(8080, doc.RootElement.GetProperty("port").GetInt32());
+                Assert.Equal(8443, doc.RootElement.GetProperty("port").GetInt32());
                 Assert.True(doc.RootElement.GetProperty("https").GetBoolean());
             }
             if (!installed) Assert.Equal(HttpStatusCode.NotFound, web.Send("GET", "/api/cert/download").StatusCode);
 
             Assert.Equal(HttpStatusCode.InternalServerError, web.Send("POST", "/api/cert/upload", "not a pfx").StatusCode);
             Assert.Equal(HttpStatusCode.InternalServerError, web.Send("POST", "/api/cert/regenerate", "").StatusCode);
+            File.Delete(BaseFile("AIT_Options.json"));
         }
 
         [Fact]
