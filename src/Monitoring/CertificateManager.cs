@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Security.Cryptography;
@@ -100,9 +101,14 @@ namespace Monitoring
             return store;
         }
 
+        private static List<X509Certificate2> OwnCertificates(X509Store store)
+        {
+            return store.Certificates.Cast<X509Certificate2>().Where(c => c.FriendlyName == FriendlyName).ToList();
+        }
+
         private static X509Certificate2 FindCertificate(X509Store store)
         {
-            return store.Certificates.Cast<X509Certificate2>().FirstOrDefault(c => c.FriendlyName == FriendlyName);
+            return OwnCertificates(store).FirstOrDefault();
         }
 
         private static void AddCertificate(X509Store store, X509Certificate2 certificate)
@@ -113,7 +119,7 @@ namespace Monitoring
 
         private static void RemoveCertificates(X509Store store)
         {
-            foreach (X509Certificate2 certificate in store.Certificates.Cast<X509Certificate2>().Where(c => c.FriendlyName == FriendlyName).ToList())
+            foreach (X509Certificate2 certificate in OwnCertificates(store))
             {
                 store.Remove(certificate);
             }

@@ -17,11 +17,12 @@ namespace DradaFen.Tests
         private string ServersPath => Path.Combine(dir, "AIT_Srv.json");
         private string AlertsPath => Path.Combine(dir, "AIT_Alerts.json");
 
+        private MailSettings Mail => new MailSettings("None", "127.0.0.1", smtp.Port, "monitor@test.example", "", "");
+
         private void Cycle()
         {
-            var mail = new MailSettings("None", "127.0.0.1", smtp.Port, "monitor@test.example", "", "");
             typeof(Startup).GetMethod("DoCycle", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { ServersPath, AlertsPath, mail, stats, checkStates, lastRun });
+                .Invoke(null, new object[] { ServersPath, AlertsPath, Mail, stats, checkStates, lastRun });
         }
 
         private static SrvConfig Server(string name, string interval, params string[] emails)
@@ -114,13 +115,12 @@ namespace DradaFen.Tests
         public void MalformedAddressFailsAndLogs()
         {
             Logger.InitializePaths(dir);
-            var mail = new MailSettings("None", "127.0.0.1", smtp.Port, "monitor@test.example", "", "");
 
-            Assert.False(EmailSender.SendMail(mail, new List<string> { "ops@test.example", "not an address" }, "subject", "<p>body</p>"));
+            Assert.False(EmailSender.SendMail(Mail, new List<string> { "ops@test.example", "not an address" }, "subject", "<p>body</p>"));
 
             Assert.Contains(Labels.da(), File.ReadAllText(Path.Combine(dir, "weblog.log")));
             Assert.Empty(smtp.Messages);
-            Assert.True(EmailSender.SendMail(mail, new List<string> { "ops@test.example" }, "subject", "<p>body</p>"));
+            Assert.True(EmailSender.SendMail(Mail, new List<string> { "ops@test.example" }, "subject", "<p>body</p>"));
             Assert.Single(smtp.Messages);
         }
 

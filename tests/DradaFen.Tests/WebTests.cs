@@ -289,7 +289,8 @@ namespace DradaFen.Tests
             http.SetPort(8443);
             http.SetEnabled(false);
             ConfigSerializer.SaveServerSettings(options, http);
-            Assert.Equal((8443, false), (ConfigSerializer.LoadServerSettings(options).GetPort(), ConfigSerializer.LoadServerSettings(options).GetEnabled()));
+            var loadedOptions = ConfigSerializer.LoadServerSettings(options);
+            Assert.Equal((8443, false), (loadedOptions.GetPort(), loadedOptions.GetEnabled()));
 
             string alerts = Path.Combine(web.Dir, "alerts.xml");
             var utc = new DateTime(2026, 3, 1, 10, 30, 15, DateTimeKind.Utc);
