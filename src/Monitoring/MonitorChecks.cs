@@ -388,6 +388,7 @@ namespace Monitoring
 
             List<CheckResult> checks = new List<CheckResult>();
             List<string> problems = new List<string>();
+            List<string> criticalKeys = new List<string>();
             bool hasWarning = false;
 
             foreach (var monitor in config.Monitors)
@@ -402,7 +403,11 @@ namespace Monitoring
                 string monitorKey = serverKey + Labels.bA() + monitor.Type + Labels.bA() + target;
                 if (!dueKeys.Contains(monitorKey))
                 {
-                    if (resultCache.TryGetValue(monitorKey, out var previous)) checks.Add(previous);
+                    if (resultCache.TryGetValue(monitorKey, out var previous))
+                    {
+                        checks.Add(previous);
+                        if (previous.B() == Labels.cR()) criticalKeys.Add(monitorKey);
+                    }
                     continue;
                 }
 
@@ -418,6 +423,7 @@ namespace Monitoring
                 };
                 resultCache[monitorKey] = result;
                 checks.Add(result);
+                if (result.B() == Labels.cR()) criticalKeys.Add(monitorKey);
             }
 
             bool hasCritical = checks.Any(d => d.B() == Labels.cR());
@@ -435,8 +441,7 @@ namespace Monitoring
             entry.Owner = config.AlertInterval;
             entry.SetDetail(serverKey);
             entry.SetWarnings(dueKeys);
-            // When anything is critical every due key is reported, not only the failing ones.
-            entry.SetErrors(hasCritical ? dueKeys : new List<string>());
+            entry.SetErrors(criticalKeys);
             return entry;
         }
     }

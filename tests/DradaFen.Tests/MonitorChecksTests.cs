@@ -177,6 +177,7 @@ namespace DradaFen.Tests
             Assert.Equal(Labels.cR(), rechecked.GetChildren()[1].B());
             Assert.Equal(Labels.cV(), rechecked.GetKind());
             Assert.Empty(rechecked.GetTags());
+            Assert.Equal(first.GetErrors().Where(k => k != serviceKey), rechecked.GetErrors());
 
             var due = MonitorChecks.CheckService(server, "srv", cache, lastRun, start.AddHours(2));
             Assert.Equal(Labels.aU(), due.GetKind());
