@@ -624,24 +624,27 @@ namespace Monitoring
                 string path = req.Url.AbsolutePath.TrimEnd('/').ToLower();
                 string method = req.HttpMethod.ToUpper();
 
+                // The settings page and every request that changes settings or files take the settings login.
+                if (!string.IsNullOrEmpty(sec.SettingsPassword) && (path == "/settings"
+                    || (method == "POST" || method == "DELETE") && path != "/api/refresh" && path != "/api/license/activate"))
+                {
+                    string auth = req.Headers["Authorization"];
+                    bool authOk = false;
+                    if (auth != null && auth.StartsWith("Basic "))
+                        authOk = Encoding.UTF8.GetString(Convert.FromBase64String(auth.Substring(6))) == sec.SettingsUsername + ":" + sec.SettingsPassword;
+                    if (!authOk)
+                    {
+                        resp.StatusCode = 401;
+                        resp.AddHeader("WWW-Authenticate", "Basic realm=\"Settings\"");
+                        Serve(resp, 401, "<h1>401 Unauthorized</h1>");
+                        return;
+                    }
+                }
+
                 if (path == "" || path == "/")
                     Serve(resp, 200, "text/html; charset=utf-8", ReportBuilder.BuildHtmlReport(stats.GetResults(), stats.GetLastUpdated(), cycleSeconds));
                 else if (path == "/settings")
                 {
-                    if (!string.IsNullOrEmpty(sec.SettingsPassword))
-                    {
-                        string auth = req.Headers["Authorization"];
-                        bool authOk = false;
-                        if (auth != null && auth.StartsWith("Basic "))
-                            authOk = Encoding.UTF8.GetString(Convert.FromBase64String(auth.Substring(6))) == sec.SettingsUsername + ":" + sec.SettingsPassword;
-                        if (!authOk)
-                        {
-                            resp.StatusCode = 401;
-                            resp.AddHeader("WWW-Authenticate", "Basic realm=\"Settings\"");
-                            Serve(resp, 401, "<h1>401 Unauthorized</h1>");
-                            return;
-                        }
-                    }
                     var srvs = ConfigSerializer.LoadServers(serversPath);
                     Serve(resp, 200, "text/html; charset=utf-8", ReportBuilder.ExportConfigJson(srvs, appCfg));
                 }
@@ -816,7 +819,7 @@ namespace Monitoring
                         using (var ms = new System.IO.MemoryStream())
                         {
                             req.InputStream.CopyTo(ms);
-                            bool imported = CertificateManager.ImportCertificate(ms.ToArray(), pwd, WEB_PRIMARY_PORT);
+                            bool imported = CertificateManager.ImportCertificate(ms.ToArray(), pwd, ConfigSerializer.LoadServerSettings(Path.Combine(AppContext.BaseDirectory, "AIT_Options.json")).GetPort());
                             Serve(resp, imported ? 200 : 500, "application/json; charset=utf-8",
                                   imported ? "{\"ok\":true}" : "{\"ok\":false,\"msg\":\"Certificate import failed\"}", true);
                         }
@@ -997,7 +1000,7 @@ namespace Monitoring
                 {
                     try
                     {
-                        var icon = Icon.ExtractAssociatedIcon(Process.GetCurrentProcess().MainModule?.FileName ?? "");
+                        using var icon = Icon.ExtractAssociatedIcon(Process.GetCurrentProcess().MainModule?.FileName ?? "");
                         if (icon != null)
                         {
                             using (var ms = new System.IO.MemoryStream())
@@ -1147,12 +1150,15 @@ namespace Monitoring
                 if (!IPAddress.TryParse(ip, out var rem)) return false;
                 if (rem.AddressFamily != adr.AddressFamily) return false;
 
-                uint mask = bits == 0 ? 0 : ~((1u << (32 - bits)) - 1);
-                uint adrInt = BitConverter.ToUInt32(adr.GetAddressBytes().Reverse().ToArray(), 0);
-                uint remInt = BitConverter.ToUInt32(rem.GetAddressBytes().Reverse().ToArray(), 0);
-                return (adrInt & mask) == (remInt & mask);
+                byte[] adrBytes = adr.GetAddressBytes(), remBytes = rem.GetAddressBytes();
+                for (int i = 0; i < adrBytes.Length; i++)
+                {
+                    byte mask = (byte)(0xFF << (8 - Math.Max(0, Math.Min(8, bits - 8 * i))));
+                    if ((adrBytes[i] & mask) != (remBytes[i] & mask)) return false;
+                }
+                return true;
             }
-            return ip == pattern || ip.StartsWith(pattern);
+            return ip == pattern;
         }
     }
 }

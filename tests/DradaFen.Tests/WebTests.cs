@@ -91,6 +91,12 @@ namespace DradaFen.Tests
             Assert.Contains("\"name\":\"web1\"", page);
             Assert.Contains("\"serviceName\":\"Spooler\"", page);
             Assert.Contains("\"server\":\"smtp.test\"", page);
+
+            Assert.Equal(HttpStatusCode.Unauthorized, web.Send("POST", "/api/setcfg", "{}").StatusCode);
+            Assert.Equal("smtp.test", ConfigSerializer.LoadAppSettings(web.SettingsPath).Smtp.Server);
+            Assert.Equal(HttpStatusCode.Unauthorized, web.Send("DELETE", "/assets/x.png").StatusCode);
+            Assert.Equal(HttpStatusCode.OK, web.Send("POST", "/api/setsav", "[]", "boss:pw").StatusCode);
+            Assert.Empty(ConfigSerializer.LoadServers(web.ServersPath));
         }
 
         [Fact]
@@ -251,8 +257,7 @@ namespace DradaFen.Tests
             var ipMatches = typeof(Startup).GetMethod("IpMatches", BindingFlags.NonPublic | BindingFlags.Static);
             bool Matches(string ip, string pattern) => (bool)ipMatches.Invoke(null, new object[] { ip, pattern });
             Assert.True(Matches("10.0.0.5", "10.0.0.5"));
-            Assert.True(Matches("192.168.1.20", "192.168.1."));
-            Assert.False(Matches("192.168.2.20", "192.168.1."));
+            Assert.False(Matches("10.0.0.50", "10.0.0.5"));
             Assert.True(Matches("10.20.30.40", "10.0.0.0/8"));
             Assert.True(Matches("172.16.5.1", "172.16.4.0/23"));
             Assert.False(Matches("172.16.6.1", "172.16.4.0/23"));
