@@ -18,17 +18,17 @@ namespace Monitoring
             this.severity = severity;
         }
 
-        public string A()
+        public string GetName()
         {
             return name;
         }
 
-        public string a()
+        public string GetMessage()
         {
             return message;
         }
 
-        public string B()
+        public string GetSeverity()
         {
             return severity;
         }

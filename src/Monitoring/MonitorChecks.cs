@@ -103,11 +103,11 @@ namespace Monitoring
                     if (resultCache.TryGetValue(monitorKey, out var previous))
                     {
                         checks.Add(previous);
-                        if (previous.B() == Labels.cR())
+                        if (previous.GetSeverity() == Labels.cR())
                         {
-                            problems.Add(previous.A().EndsWith(Labels.n()) ? previous.A() + Labels.cS() + previous.a() : previous.A() + Labels.cr() + previous.a());
+                            problems.Add(previous.GetName().EndsWith(Labels.n()) ? previous.GetName() + Labels.cS() + previous.GetMessage() : previous.GetName() + Labels.cr() + previous.GetMessage());
                         }
-                        if (previous.B() == Labels.cs())
+                        if (previous.GetSeverity() == Labels.cs())
                         {
                             hasWarning = true;
                         }
@@ -137,7 +137,7 @@ namespace Monitoring
 
             // Any critical check outranks warnings; hasWarning also covers warnings reused from
             // the cache.
-            string status = checks.Any(d => d.B() == Labels.cR()) ? Labels.cV() : hasWarning ? Labels.au() : Labels.aU();
+            string status = checks.Any(d => d.GetSeverity() == Labels.cR()) ? Labels.cV() : hasWarning ? Labels.au() : Labels.aU();
 
             List<string> criticalKeys = new List<string>();
             // Second pass over the cache collects every critical key, including ones not
@@ -152,7 +152,7 @@ namespace Monitoring
                     _ => Labels.b()
                 };
                 string monitorKey = serverKey + Labels.bA() + monitor.Type + Labels.bA() + target;
-                if (resultCache.TryGetValue(monitorKey, out var cachedResult) && cachedResult.B() == Labels.cR())
+                if (resultCache.TryGetValue(monitorKey, out var cachedResult) && cachedResult.GetSeverity() == Labels.cR())
                 {
                     criticalKeys.Add(monitorKey);
                 }
@@ -406,7 +406,7 @@ namespace Monitoring
                     if (resultCache.TryGetValue(monitorKey, out var previous))
                     {
                         checks.Add(previous);
-                        if (previous.B() == Labels.cR()) criticalKeys.Add(monitorKey);
+                        if (previous.GetSeverity() == Labels.cR()) criticalKeys.Add(monitorKey);
                     }
                     continue;
                 }
@@ -423,10 +423,10 @@ namespace Monitoring
                 };
                 resultCache[monitorKey] = result;
                 checks.Add(result);
-                if (result.B() == Labels.cR()) criticalKeys.Add(monitorKey);
+                if (result.GetSeverity() == Labels.cR()) criticalKeys.Add(monitorKey);
             }
 
-            bool hasCritical = checks.Any(d => d.B() == Labels.cR());
+            bool hasCritical = checks.Any(d => d.GetSeverity() == Labels.cR());
             string status = hasCritical ? Labels.cV() : hasWarning ? Labels.au() : Labels.aU();
 
             HealthEntry entry = new HealthEntry();

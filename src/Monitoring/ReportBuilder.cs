@@ -112,10 +112,10 @@ namespace Monitoring
                 {
                     // Unknown severities map to the Labels.cu() class, so only known values reach
                     // the class attribute.
-                    string severityClass = ((check.B() == Labels.cw()) ? Labels.cw() : ((check.B() == Labels.cs()) ? Labels.cs() : ((check.B() == Labels.cR()) ? Labels.cR() : Labels.cu())));
+                    string severityClass = ((check.GetSeverity() == Labels.cw()) ? Labels.cw() : ((check.GetSeverity() == Labels.cs()) ? Labels.cs() : ((check.GetSeverity() == Labels.cR()) ? Labels.cR() : Labels.cu())));
                     // The message is not passed through HtmlEncode; these replacements and the two
                     // regex passes are the only processing it gets before insertion.
-                    string message = check.a().Replace(Labels.cz(), Labels.DT()).Replace(Labels.Ef(), Labels.EG()).Replace(Labels.Eg(), Labels.DE()).Replace(Labels.ak(), Labels.cS()).Replace(Labels.EH(), Labels.DN())
+                    string message = check.GetMessage().Replace(Labels.cz(), Labels.DT()).Replace(Labels.Ef(), Labels.EG()).Replace(Labels.Eg(), Labels.DE()).Replace(Labels.ak(), Labels.cS()).Replace(Labels.EH(), Labels.DN())
                         .Replace(Labels.Eh(), Labels.b())
                         .Replace(Labels.EI(), Labels.b());
                     message = Regex.Replace(message, Labels.Ei(), Labels.EJ());
@@ -125,7 +125,7 @@ namespace Monitoring
                     // share the first one's note.
                     string note = ((entry.GetNotes().Count > entry.GetChildren().IndexOf(check) && entry.GetNotes().Count > 0) ? entry.GetNotes()[entry.GetChildren().IndexOf(check)] : Labels.b());
                     string noteHtml = (string.IsNullOrEmpty(note) ? Labels.b() : (Labels.EK() + WebUtility.HtmlEncode(note) + Labels.Ek()));
-                    checksHtml.Append($"{Labels.EL()}{severityClass}{Labels.El()}{WebUtility.HtmlEncode(check.A())}{Labels.EM()}{message}{Labels.Ek()}{noteHtml}{Labels.Ek()}");
+                    checksHtml.Append($"{Labels.EL()}{severityClass}{Labels.El()}{WebUtility.HtmlEncode(check.GetName())}{Labels.EM()}{message}{Labels.Ek()}{noteHtml}{Labels.Ek()}");
                 }
                 string tagsHtml = ((entry.GetTags().Count <= 0) ? Labels.b() : (Labels.Em() + string.Join(Labels.b(), entry.GetTags().Select((string tag) => Labels.Gf() + WebUtility.HtmlEncode(tag) + Labels.GG())) + Labels.EN()));
                 string descriptionHtml = (string.IsNullOrEmpty(entry.Description) ? Labels.b() : (Labels.En() + WebUtility.HtmlEncode(entry.Description) + Labels.Ek()));
@@ -191,9 +191,9 @@ namespace Monitoring
                         offlineReasons = entry.GetTags(),
                         alerts = entry.GetChildren().Select((CheckResult check) => new
                         {
-                            monitor = check.A(),
-                            message = check.a(),
-                            severity = check.B()
+                            monitor = check.GetName(),
+                            message = check.GetMessage(),
+                            severity = check.GetSeverity()
                         })
                     };
                 })

@@ -13,7 +13,7 @@ namespace DradaFen.Tests
             return MonitorChecks.CheckService(server, "srv_" + host, new ConcurrentDictionary<string, CheckResult>(), new Dictionary<string, DateTime>(), DateTime.Now);
         }
 
-        private static string Severity(HealthEntry entry) => entry.GetChildren().Single().B();
+        private static string Severity(HealthEntry entry) => entry.GetChildren().Single().GetSeverity();
 
         [Fact]
         public void DiskFreeSpaceAgainstThreshold()
@@ -39,7 +39,7 @@ namespace DradaFen.Tests
             Write(Disk("D", 50));
             entry = Run(disk);
             Assert.Equal(Labels.cR(), Severity(entry));
-            Assert.Equal(Labels.De(), entry.GetChildren()[0].a());
+            Assert.Equal(Labels.De(), entry.GetChildren()[0].GetMessage());
         }
 
         [Fact]
@@ -73,7 +73,7 @@ namespace DradaFen.Tests
             WriteCpu(10);
             var entry = await check;
             Assert.Equal(Labels.cs(), Severity(entry));
-            Assert.Equal("95" + Labels.DN(), entry.GetChildren()[0].a());
+            Assert.Equal("95" + Labels.DN(), entry.GetChildren()[0].GetMessage());
 
             Assert.Equal(Labels.cw(), Severity(Run(cpu)));
         }
@@ -135,8 +135,8 @@ namespace DradaFen.Tests
             };
             var entry = MonitorChecks.CheckService(server, "gone", new ConcurrentDictionary<string, CheckResult>(), new Dictionary<string, DateTime>(), DateTime.Now);
             Assert.Equal(Labels.cV(), entry.GetKind());
-            Assert.Equal(new[] { Labels.cR(), Labels.cu() }, entry.GetChildren().Select(c => c.B()));
-            Assert.Equal(Labels.cz(), entry.GetChildren()[1].a());
+            Assert.Equal(new[] { Labels.cR(), Labels.cu() }, entry.GetChildren().Select(c => c.GetSeverity()));
+            Assert.Equal(Labels.cz(), entry.GetChildren()[1].GetMessage());
             Assert.Equal(new[] { Labels.cv() }, entry.GetTags());
         }
 
@@ -173,8 +173,8 @@ namespace DradaFen.Tests
 
             string serviceKey = first.GetErrors().Single(k => k.EndsWith("Spooler"));
             var rechecked = MonitorChecks.CheckServiceCached(server, "srv", new List<string> { serviceKey }, cache, lastRun, start.AddMinutes(10));
-            Assert.Equal(Labels.DQ(), rechecked.GetChildren()[0].a());
-            Assert.Equal(Labels.cR(), rechecked.GetChildren()[1].B());
+            Assert.Equal(Labels.DQ(), rechecked.GetChildren()[0].GetMessage());
+            Assert.Equal(Labels.cR(), rechecked.GetChildren()[1].GetSeverity());
             Assert.Equal(Labels.cV(), rechecked.GetKind());
             Assert.Empty(rechecked.GetTags());
             Assert.Equal(first.GetErrors().Where(k => k != serviceKey), rechecked.GetErrors());
