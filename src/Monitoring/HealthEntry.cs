@@ -16,51 +16,51 @@ namespace Monitoring
 
 
         /// <summary>
-        /// Description, Owner and Url default to null, unlike the string fields, which default to
+        /// HostName, AlertInterval and Icon default to null, unlike the string fields, which default to
         /// Labels.b(). Callers check them with IsNullOrEmpty.
         /// </summary>
-        private string description;
+        private string hostName;
 
 
 
         private DateTime lastChecked;
 
         /// <summary>
-        /// A new entry starts with the Labels.cV() kind, so it is counted and sorted with that
-        /// group until SetKind changes it.
+        /// A new entry starts with the Labels.cV() status, so it is counted and sorted with that
+        /// group until SetStatus changes it.
         /// </summary>
-        private string kind = Labels.cV();
+        private string status = Labels.cV();
 
 
-        private List<CheckResult> children = new List<CheckResult>();
+        private List<CheckResult> checks = new List<CheckResult>();
 
 
-        private List<string> tags = new List<string>();
+        private List<string> problems = new List<string>();
 
 
-        private bool isEnabled;
+        private bool emailEnabled;
 
-        private List<string> aliases = new List<string>();
-
-
-        private string owner;
-
-        private string detail = Labels.b();
+        private List<string> emails = new List<string>();
 
 
-        private List<string> warnings = new List<string>();
+        private string alertInterval;
+
+        private string serverKey = Labels.b();
 
 
-        private List<string> errors = new List<string>();
+        private List<string> refreshedKeys = new List<string>();
+
+
+        private List<string> criticalKeys = new List<string>();
 
 
         /// <summary>
-        /// Notes are read by index alongside children, so keep both lists in the same order.
+        /// Intervals are read by index alongside checks, so keep both lists in the same order.
         /// </summary>
-        private List<string> notes = new List<string>();
+        private List<string> intervals = new List<string>();
 
 
-        private string url;
+        private string icon;
 
         public string GetTitle()
         {
@@ -82,15 +82,15 @@ namespace Monitoring
             host = value;
         }
 
-        public string Description
+        public string HostName
         {
             get
             {
-                return description;
+                return hostName;
             }
             set
             {
-                description = value;
+                hostName = value;
             }
         }
         public DateTime GetLastChecked()
@@ -103,116 +103,116 @@ namespace Monitoring
             lastChecked = value;
         }
 
-        public string GetKind()
+        public string GetStatus()
         {
-            return kind;
+            return status;
         }
 
-        public void SetKind(string value)
+        public void SetStatus(string value)
         {
-            kind = value;
+            status = value;
         }
 
-        public List<CheckResult> GetChildren()
+        public List<CheckResult> GetChecks()
         {
-            return children;
+            return checks;
         }
 
-        public void SetChildren(List<CheckResult> value)
+        public void SetChecks(List<CheckResult> value)
         {
-            children = value;
+            checks = value;
         }
 
-        public List<string> GetTags()
+        public List<string> GetProblems()
         {
-            return tags;
+            return problems;
         }
 
-        public void SetTags(List<string> value)
+        public void SetProblems(List<string> value)
         {
-            tags = value;
+            problems = value;
         }
 
-        public bool GetIsEnabled()
+        public bool GetEmailEnabled()
         {
-            return isEnabled;
+            return emailEnabled;
         }
 
-        public void SetIsEnabled(bool value)
+        public void SetEmailEnabled(bool value)
         {
-            isEnabled = value;
+            emailEnabled = value;
         }
 
-        public List<string> GetAliases()
+        public List<string> GetEmails()
         {
-            return aliases;
+            return emails;
         }
 
-        public void SetAliases(List<string> value)
+        public void SetEmails(List<string> value)
         {
-            aliases = value;
+            emails = value;
         }
 
-        public string Owner
+        public string AlertInterval
         {
             get
             {
-                return owner;
+                return alertInterval;
             }
             set
             {
-                owner = value;
+                alertInterval = value;
             }
         }
-        public string GetDetail()
+        public string GetServerKey()
         {
-            return detail;
+            return serverKey;
         }
 
-        public void SetDetail(string value)
+        public void SetServerKey(string value)
         {
-            detail = value;
+            serverKey = value;
         }
 
-        public List<string> GetWarnings()
+        public List<string> GetRefreshedKeys()
         {
-            return warnings;
+            return refreshedKeys;
         }
 
-        public void SetWarnings(List<string> value)
+        public void SetRefreshedKeys(List<string> value)
         {
-            warnings = value;
+            refreshedKeys = value;
         }
 
-        public List<string> GetErrors()
+        public List<string> GetCriticalKeys()
         {
-            return errors;
+            return criticalKeys;
         }
 
-        public void SetErrors(List<string> value)
+        public void SetCriticalKeys(List<string> value)
         {
-            errors = value;
+            criticalKeys = value;
         }
 
-        public List<string> GetNotes()
+        public List<string> GetIntervals()
         {
-            return notes;
+            return intervals;
         }
 
-        public void SetNotes(List<string> value)
+        public void SetIntervals(List<string> value)
         {
-            notes = value;
+            intervals = value;
         }
 
-        public string Url
+        public string Icon
         {
             get
             {
-                return url;
+                return icon;
             }
             set
             {
-                url = value;
+                icon = value;
             }
         }
     }

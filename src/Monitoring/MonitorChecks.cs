@@ -161,19 +161,19 @@ namespace Monitoring
             HealthEntry entry = new HealthEntry();
             entry.SetTitle(config.Name);
             entry.SetHost(config.IP);
-            entry.Url = config.Icon;
-            entry.Description = hostName;
+            entry.Icon = config.Icon;
+            entry.HostName = hostName;
             entry.SetLastChecked(now);
-            entry.SetKind(status);
-            entry.SetChildren(checks);
-            entry.SetTags(problems);
-            entry.SetIsEnabled(config.EmailEnabled);
-            entry.SetAliases(config.Emails);
-            entry.Owner = config.AlertInterval;
-            entry.SetDetail(serverKey);
-            entry.SetWarnings(refreshedKeys);
-            entry.SetErrors(criticalKeys);
-            entry.SetNotes(config.Monitors.Select(d => d.MonitorInterval ?? Labels.b()).ToList());
+            entry.SetStatus(status);
+            entry.SetChecks(checks);
+            entry.SetProblems(problems);
+            entry.SetEmailEnabled(config.EmailEnabled);
+            entry.SetEmails(config.Emails);
+            entry.AlertInterval = config.AlertInterval;
+            entry.SetServerKey(serverKey);
+            entry.SetRefreshedKeys(refreshedKeys);
+            entry.SetCriticalKeys(criticalKeys);
+            entry.SetIntervals(config.Monitors.Select(d => d.MonitorInterval ?? Labels.b()).ToList());
             return entry;
         }
 
@@ -433,15 +433,15 @@ namespace Monitoring
             entry.SetTitle(config.Name);
             entry.SetHost(config.IP);
             entry.SetLastChecked(now);
-            entry.SetKind(status);
-            entry.SetChildren(checks);
-            entry.SetTags(problems);
-            entry.SetIsEnabled(config.EmailEnabled);
-            entry.SetAliases(config.Emails);
-            entry.Owner = config.AlertInterval;
-            entry.SetDetail(serverKey);
-            entry.SetWarnings(dueKeys);
-            entry.SetErrors(criticalKeys);
+            entry.SetStatus(status);
+            entry.SetChecks(checks);
+            entry.SetProblems(problems);
+            entry.SetEmailEnabled(config.EmailEnabled);
+            entry.SetEmails(config.Emails);
+            entry.AlertInterval = config.AlertInterval;
+            entry.SetServerKey(serverKey);
+            entry.SetRefreshedKeys(dueKeys);
+            entry.SetCriticalKeys(criticalKeys);
             return entry;
         }
     }

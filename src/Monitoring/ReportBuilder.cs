@@ -71,22 +71,22 @@ namespace Monitoring
         public static string BuildHtmlReport(List<HealthEntry> entries, DateTime lastChecked, int refreshInterval)
         {
             string lastCheckedText = ((lastChecked == DateTime.MinValue) ? Labels.EE() : lastChecked.ToString(Labels.aM()));
-            // The three counts match kinds exactly, so an entry whose kind matches none of them is
+            // The three counts match statuses exactly, so an entry whose status matches none of them is
             // counted only in totalCount.
-            int primaryCount = entries.Count((HealthEntry entry) => entry.GetKind() == Labels.aU());
-            int secondaryCount = entries.Count((HealthEntry entry) => entry.GetKind() == Labels.au());
-            int tertiaryCount = entries.Count((HealthEntry entry) => entry.GetKind() == Labels.cV());
+            int okCount = entries.Count((HealthEntry entry) => entry.GetStatus() == Labels.aU());
+            int warningCount = entries.Count((HealthEntry entry) => entry.GetStatus() == Labels.au());
+            int criticalCount = entries.Count((HealthEntry entry) => entry.GetStatus() == Labels.cV());
             int totalCount = entries.Count;
             // Ranks Labels.cV() entries first, then Labels.au(), then everything else; OrderBy is
             // stable, so equal ranks keep input order.
             List<HealthEntry> sorted = entries.OrderBy(delegate (HealthEntry entry)
             {
-                string kind = entry.GetKind();
-                string tertiaryKind = Labels.cV();
+                string status = entry.GetStatus();
+                string criticalStatus = Labels.cV();
                 int rank;
-                if (!(kind == tertiaryKind))
+                if (!(status == criticalStatus))
                 {
-                    if (!(kind == Labels.au()))
+                    if (!(status == Labels.au()))
                     {
                         rank = 2;
                     }
@@ -104,11 +104,11 @@ namespace Monitoring
             StringBuilder rows = new StringBuilder();
             foreach (HealthEntry entry in sorted)
             {
-                // Any kind other than Labels.aU() or Labels.au() gets the Labels.Ee() class,
+                // Any status other than Labels.aU() or Labels.au() gets the Labels.Ee() class,
                 // including Labels.cV().
-                string kindClass = ((entry.GetKind() == Labels.aU()) ? Labels.EF() : ((entry.GetKind() == Labels.au()) ? Labels.cs() : Labels.Ee()));
+                string statusClass = ((entry.GetStatus() == Labels.aU()) ? Labels.EF() : ((entry.GetStatus() == Labels.au()) ? Labels.cs() : Labels.Ee()));
                 StringBuilder checksHtml = new StringBuilder();
-                foreach (CheckResult check in entry.GetChildren())
+                foreach (CheckResult check in entry.GetChecks())
                 {
                     // Unknown severities map to the Labels.cu() class, so only known values reach
                     // the class attribute.
@@ -120,21 +120,21 @@ namespace Monitoring
                         .Replace(Labels.EI(), Labels.b());
                     message = Regex.Replace(message, Labels.Ei(), Labels.EJ());
                     message = Regex.Replace(message, Labels.Ej(), Labels.EJ());
-                    // Notes pair with checks by position; a check with no note at its index gets
-                    // an empty note. IndexOf returns the first equal item, so duplicate checks
-                    // share the first one's note.
-                    string note = ((entry.GetNotes().Count > entry.GetChildren().IndexOf(check) && entry.GetNotes().Count > 0) ? entry.GetNotes()[entry.GetChildren().IndexOf(check)] : Labels.b());
-                    string noteHtml = (string.IsNullOrEmpty(note) ? Labels.b() : (Labels.EK() + WebUtility.HtmlEncode(note) + Labels.Ek()));
-                    checksHtml.Append($"{Labels.EL()}{severityClass}{Labels.El()}{WebUtility.HtmlEncode(check.GetName())}{Labels.EM()}{message}{Labels.Ek()}{noteHtml}{Labels.Ek()}");
+                    // Intervals pair with checks by position; a check with no interval at its index gets
+                    // an empty one. IndexOf returns the first equal item, so duplicate checks
+                    // share the first one's interval.
+                    string interval = ((entry.GetIntervals().Count > entry.GetChecks().IndexOf(check) && entry.GetIntervals().Count > 0) ? entry.GetIntervals()[entry.GetChecks().IndexOf(check)] : Labels.b());
+                    string intervalHtml = (string.IsNullOrEmpty(interval) ? Labels.b() : (Labels.EK() + WebUtility.HtmlEncode(interval) + Labels.Ek()));
+                    checksHtml.Append($"{Labels.EL()}{severityClass}{Labels.El()}{WebUtility.HtmlEncode(check.GetName())}{Labels.EM()}{message}{Labels.Ek()}{intervalHtml}{Labels.Ek()}");
                 }
-                string tagsHtml = ((entry.GetTags().Count <= 0) ? Labels.b() : (Labels.Em() + string.Join(Labels.b(), entry.GetTags().Select((string tag) => Labels.Gf() + WebUtility.HtmlEncode(tag) + Labels.GG())) + Labels.EN()));
-                string descriptionHtml = (string.IsNullOrEmpty(entry.Description) ? Labels.b() : (Labels.En() + WebUtility.HtmlEncode(entry.Description) + Labels.Ek()));
+                string tagsHtml = ((entry.GetProblems().Count <= 0) ? Labels.b() : (Labels.Em() + string.Join(Labels.b(), entry.GetProblems().Select((string tag) => Labels.Gf() + WebUtility.HtmlEncode(tag) + Labels.GG())) + Labels.EN()));
+                string hostNameHtml = (string.IsNullOrEmpty(entry.HostName) ? Labels.b() : (Labels.En() + WebUtility.HtmlEncode(entry.HostName) + Labels.Ek()));
                 // The whole URL is percent-escaped, so ':' and '/' are encoded as well.
-                string urlHtml = (string.IsNullOrEmpty(entry.Url) ? Labels.b() : (Labels.EO() + Uri.EscapeDataString(entry.Url) + Labels.Eo()));
-                rows.Append($"{Labels.EP()}{kindClass}{Labels.Ep()}{kindClass}{Labels.EQ()}{entry.GetKind()}{Labels.Eq()}{(string.IsNullOrEmpty(entry.Url) ? Labels.ER() : Labels.Er())}{Labels.ES()}{urlHtml}{Labels.Es()}{WebUtility.HtmlEncode(entry.GetTitle())}{Labels.ET()}{WebUtility.HtmlEncode(entry.GetHost())}{Labels.Ek()}{descriptionHtml}{Labels.Et()}{entry.GetLastChecked().ToString(Labels.aD())}{Labels.EU()}{tagsHtml}{Labels.Eu()}{checksHtml}{Labels.EV()}");
+                string iconHtml = (string.IsNullOrEmpty(entry.Icon) ? Labels.b() : (Labels.EO() + Uri.EscapeDataString(entry.Icon) + Labels.Eo()));
+                rows.Append($"{Labels.EP()}{statusClass}{Labels.Ep()}{statusClass}{Labels.EQ()}{entry.GetStatus()}{Labels.Eq()}{(string.IsNullOrEmpty(entry.Icon) ? Labels.ER() : Labels.Er())}{Labels.ES()}{iconHtml}{Labels.Es()}{WebUtility.HtmlEncode(entry.GetTitle())}{Labels.ET()}{WebUtility.HtmlEncode(entry.GetHost())}{Labels.Ek()}{hostNameHtml}{Labels.Et()}{entry.GetLastChecked().ToString(Labels.aD())}{Labels.EU()}{tagsHtml}{Labels.Eu()}{checksHtml}{Labels.EV()}");
             }
             string extra = Labels.b();
-            string tertiarySummary = ((tertiaryCount <= 0) ? Labels.Ev() : $"{Labels.EW()}{tertiaryCount}{Labels.Ew()}{((tertiaryCount > 1) ? Labels.EX() : Labels.b())}{Labels.Ex()}{string.Join(Labels.EY(), sorted.Where((HealthEntry entry) => entry.GetKind() == Labels.cV()).Select((HealthEntry entry) => WebUtility.HtmlEncode(entry.GetTitle())))}{Labels.Ek()}");
+            string criticalSummary = ((criticalCount <= 0) ? Labels.Ev() : $"{Labels.EW()}{criticalCount}{Labels.Ew()}{((criticalCount > 1) ? Labels.EX() : Labels.b())}{Labels.Ex()}{string.Join(Labels.EY(), sorted.Where((HealthEntry entry) => entry.GetStatus() == Labels.cV()).Select((HealthEntry entry) => WebUtility.HtmlEncode(entry.GetTitle())))}{Labels.Ek()}");
             // Loads the license a second time, outside a try, so an exception from LoadLicense
             // propagates from here.
             LicenseInfo license = LicenseManager.LoadLicense();
@@ -145,7 +145,7 @@ namespace Monitoring
             string limitNotice = ((limit <= 5 && totalCount >= limit) ? $"{Labels.Ey()}{limit}{Labels.EZ()}" : Labels.b());
             // An empty list shows the Labels.Ez() placeholder instead of an empty table.
             string body = ((totalCount == 0) ? Labels.Ez() : rows.ToString());
-            return $"{Labels.eA()}{BuildLicenseNotice()}{Labels.ea()}{primaryCount}{Labels.O()}{totalCount}{Labels.eB()}{secondaryCount}{Labels.eb()}{((tertiaryCount > 0) ? Labels.eC() : Labels.b())}{Labels.ec()}{tertiaryCount}{Labels.eD()}{refreshInterval}{Labels.ed()}{extra}{Labels.eE()}{tertiarySummary}{Labels.BP()}{limitNotice}{Labels.ee()}{body}{Labels.eF()}{lastCheckedText}{Labels.ef()}{refreshInterval}{Labels.eG()}{((tertiaryCount > 0) ? Labels.Cs() : Labels.CS())}{Labels.eg()}{((tertiaryCount > 0) ? (Labels.CY() + string.Join(Labels.Bo(), sorted.Where((HealthEntry entry) => entry.GetKind() == Labels.cV()).Select((HealthEntry entry) => WebUtility.HtmlEncode(entry.GetTitle())))) + Labels.CY() : Labels.eH())}{Labels.eh()}{refreshInterval}{Labels.eI()}{refreshInterval}{Labels.ei()}{refreshInterval}{Labels.eJ()}{((tertiaryCount > 0) ? $"{Labels.ej()}{tertiaryCount}{Labels.eK()}" : Labels.b())}{Labels.ek()}";
+            return $"{Labels.eA()}{BuildLicenseNotice()}{Labels.ea()}{okCount}{Labels.O()}{totalCount}{Labels.eB()}{warningCount}{Labels.eb()}{((criticalCount > 0) ? Labels.eC() : Labels.b())}{Labels.ec()}{criticalCount}{Labels.eD()}{refreshInterval}{Labels.ed()}{extra}{Labels.eE()}{criticalSummary}{Labels.BP()}{limitNotice}{Labels.ee()}{body}{Labels.eF()}{lastCheckedText}{Labels.ef()}{refreshInterval}{Labels.eG()}{((criticalCount > 0) ? Labels.Cs() : Labels.CS())}{Labels.eg()}{((criticalCount > 0) ? (Labels.CY() + string.Join(Labels.Bo(), sorted.Where((HealthEntry entry) => entry.GetStatus() == Labels.cV()).Select((HealthEntry entry) => WebUtility.HtmlEncode(entry.GetTitle())))) + Labels.CY() : Labels.eH())}{Labels.eh()}{refreshInterval}{Labels.eI()}{refreshInterval}{Labels.ei()}{refreshInterval}{Labels.eJ()}{((criticalCount > 0) ? $"{Labels.ej()}{criticalCount}{Labels.eK()}" : Labels.b())}{Labels.ek()}";
         }
         /// <summary>
         /// Both objects use camelCase, but properties with an explicit JsonPropertyName keep that
@@ -172,24 +172,24 @@ namespace Monitoring
             var obj = new
             {
                 lastChecked = ((lastChecked == DateTime.MinValue) ? null : lastChecked.ToString(Labels.dx())),
-                total = entries.Count((HealthEntry entry) => entry.GetKind() == Labels.aU()),
-                online = entries.Count((HealthEntry entry) => entry.GetKind() == Labels.au()),
-                offline = entries.Count((HealthEntry entry) => entry.GetKind() == Labels.cV()),
+                total = entries.Count((HealthEntry entry) => entry.GetStatus() == Labels.aU()),
+                online = entries.Count((HealthEntry entry) => entry.GetStatus() == Labels.au()),
+                offline = entries.Count((HealthEntry entry) => entry.GetStatus() == Labels.cV()),
                 enabledCount = entries.Count,
                 servers = entries.Select(delegate (HealthEntry entry)
                 {
                     string title = entry.GetTitle();
                     string host = entry.GetHost();
-                    string kind = entry.GetKind();
+                    string status = entry.GetStatus();
                     DateTime checkedAt = entry.GetLastChecked();
                     return new
                     {
                         name = title,
                         ip = host,
-                        status = kind,
+                        status = status,
                         lastOffline = ((checkedAt != default(DateTime)) ? entry.GetLastChecked().ToString(Labels.dx()) : null),
-                        offlineReasons = entry.GetTags(),
-                        alerts = entry.GetChildren().Select((CheckResult check) => new
+                        offlineReasons = entry.GetProblems(),
+                        alerts = entry.GetChecks().Select((CheckResult check) => new
                         {
                             monitor = check.GetName(),
                             message = check.GetMessage(),

@@ -436,20 +436,20 @@ namespace Monitoring
                 });
 
             foreach (var r in bag)
-                foreach (var n in r.GetWarnings())
+                foreach (var n in r.GetRefreshedKeys())
                     Downtimes[n] = now;
 
             foreach (var r in bag)
             {
-                string k    = r.GetDetail();
+                string k    = r.GetServerKey();
                 string kAlert = k + "_Alert";
-                if (r.GetIsEnabled() && r.GetTags().Count > 0
-                    && r.GetAliases().Count > 0)
+                if (r.GetEmailEnabled() && r.GetProblems().Count > 0
+                    && r.GetEmails().Count > 0)
                 {
                     var (pending, since, downNames) = stats.Lookup(k);
                     if (!pending)
                     {
-                        stats.Store(k, r.GetErrors());
+                        stats.Store(k, r.GetCriticalKeys());
                         sentAlerts[kAlert] = now;
                         Logger.LogSecondary("[wb]⏳ " + r.GetTitle() + " — תקלה זוהתה, ממתין לאימות");
                     }
@@ -462,11 +462,11 @@ namespace Monitoring
                         {
                             Logger.LogSecondary($"[wb]🔁 Rechecking {r.GetTitle()} ({downNames.Count} items)...");
                             var rechecked = MonitorChecks.CheckServiceCached(sc, k, downNames, checkStates, Downtimes, now);
-                            stats.Update(stats.GetResults().Select(e => e.GetDetail() == k ? rechecked : e).ToList(), now);
+                            stats.Update(stats.GetResults().Select(e => e.GetServerKey() == k ? rechecked : e).ToList(), now);
 
-                            if (rechecked.GetTags().Count > 0)
+                            if (rechecked.GetProblems().Count > 0)
                             {
-                                int ivMinutes = CalcInterval(r.Owner);
+                                int ivMinutes = CalcInterval(r.AlertInterval);
                                 bool canSend;
                                 if (sentAlerts.ContainsKey(k))
                                 {
@@ -487,7 +487,7 @@ namespace Monitoring
 
                                 if (canSend)
                                 {
-                                    string details = string.Join("", rechecked.GetTags().Select(x => "<li>" + x + "</li>"));
+                                    string details = string.Join("", rechecked.GetProblems().Select(x => "<li>" + x + "</li>"));
                                     string body =
                                         $@"<!DOCTYPE html><html><head><meta charset=""utf-8""/></head>
 <body style=""font-family:Arial,sans-serif;color:#263238;background:#F7F8F9;margin:0;padding:0;"">
@@ -499,10 +499,10 @@ namespace Monitoring
 <div><span style=""font-weight:bold;color:#263238;"">Alert</span>:<ul>{details}</ul></div></div>
 </div></div></body></html>";
 
-                                    if (EmailSender.SendMail(mail, r.GetAliases(), "[AITM/DOWN] " + r.GetTitle() + " - " + r.GetKind(), body))
+                                    if (EmailSender.SendMail(mail, r.GetEmails(), "[AITM/DOWN] " + r.GetTitle() + " - " + r.GetStatus(), body))
                                     {
                                         sentAlerts[k] = now;
-                                        Logger.LogSecondary("[wb]📧 Alert sent: " + r.GetTitle() + " - " + string.Join(", ", rechecked.GetTags()));
+                                        Logger.LogSecondary("[wb]📧 Alert sent: " + r.GetTitle() + " - " + string.Join(", ", rechecked.GetProblems()));
                                     }
                                 }
                             }
@@ -517,13 +517,13 @@ namespace Monitoring
                         }
                     }
                 }
-                else if (r.GetKind() == Labels.aU())
+                else if (r.GetStatus() == Labels.aU())
                 {
                     stats.Remove(k);
                     sentAlerts.Remove(kAlert);
                     if (sentAlerts.ContainsKey(k))
                     {
-                        if (r.GetIsEnabled() && r.GetAliases().Count > 0)
+                        if (r.GetEmailEnabled() && r.GetEmails().Count > 0)
                         {
                             string body =
                                 $@"<!DOCTYPE html><html><head><meta charset=""utf-8""/></head>
@@ -535,7 +535,7 @@ namespace Monitoring
 <div><span style=""font-weight:bold;color:#263238;"">Time</span>: {now:dd/MM/yyyy HH:mm:ss}</div></div>
 </div></div></body></html>";
 
-                            if (EmailSender.SendMail(mail, r.GetAliases(), "[AITM/UP] " + r.GetTitle() + " - recovered", body))
+                            if (EmailSender.SendMail(mail, r.GetEmails(), "[AITM/UP] " + r.GetTitle() + " - recovered", body))
                                 Logger.LogSecondary("[wb]📧 Recovery sent: " + r.GetTitle());
                         }
                         sentAlerts.Remove(k);

@@ -66,7 +66,7 @@ namespace DradaFen.Tests
             var up = smtp.Messages.Skip(1).Where(m => m.To.Mailboxes.Any(a => a.Address == "ops@test.example"));
             Assert.Equal("[AITM/UP] alerted - recovered", Assert.Single(up).Subject);
             Assert.False(ConfigSerializer.LoadTimestamps(AlertsPath).ContainsKey("alerted_" + Host));
-            Assert.Equal(Labels.aU(), stats.GetResults().First(e => e.GetTitle() == "alerted").GetKind());
+            Assert.Equal(Labels.aU(), stats.GetResults().First(e => e.GetTitle() == "alerted").GetStatus());
         }
 
         [Fact]
@@ -79,7 +79,7 @@ namespace DradaFen.Tests
 
             Cycle();
 
-            Assert.Equal(2, stats.GetResults().Count(e => e.GetKind() == Labels.cV()));
+            Assert.Equal(2, stats.GetResults().Count(e => e.GetStatus() == Labels.cV()));
             Assert.False(Pending("disabled"));
             Assert.False(Pending("noaddress"));
         }
@@ -104,11 +104,11 @@ namespace DradaFen.Tests
             Cycle();
             Write(Service("Spooler", Labels.DQ()));
             Cycle();
-            Assert.Equal(Labels.cV(), stats.GetResults().Single().GetKind());
+            Assert.Equal(Labels.cV(), stats.GetResults().Single().GetStatus());
 
             stats.MarkChanged();
             Cycle();
-            Assert.Equal(Labels.aU(), stats.GetResults().Single().GetKind());
+            Assert.Equal(Labels.aU(), stats.GetResults().Single().GetStatus());
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace DradaFen.Tests
             return MonitorChecks.CheckService(server, "srv_" + host, new ConcurrentDictionary<string, CheckResult>(), new Dictionary<string, DateTime>(), DateTime.Now);
         }
 
-        private static string Severity(HealthEntry entry) => entry.GetChildren().Single().GetSeverity();
+        private static string Severity(HealthEntry entry) => entry.GetChecks().Single().GetSeverity();
 
         [Fact]
         public void DiskFreeSpaceAgainstThreshold()
@@ -21,17 +21,17 @@ namespace DradaFen.Tests
             var disk = new MonCfg { Type = Labels.cp(), Drive = "C" };
             Write(Disk("C", 10));
             var entry = Run(disk);
-            Assert.Equal(Labels.cV(), entry.GetKind());
+            Assert.Equal(Labels.cV(), entry.GetStatus());
             Assert.Equal(Labels.cR(), Severity(entry));
-            Assert.Equal(new[] { Labels.cZ() + "C" + Labels.cS() + 10 + Labels.Dc() + 15 + Labels.DD() }, entry.GetTags());
+            Assert.Equal(new[] { Labels.cZ() + "C" + Labels.cS() + 10 + Labels.Dc() + 15 + Labels.DD() }, entry.GetProblems());
 
             Write(Disk("C", 20));
             entry = Run(disk);
-            Assert.Equal(Labels.au(), entry.GetKind());
-            Assert.Empty(entry.GetTags());
+            Assert.Equal(Labels.au(), entry.GetStatus());
+            Assert.Empty(entry.GetProblems());
 
             Write(Disk("C", 23));
-            Assert.Equal(Labels.aU(), Run(disk).GetKind());
+            Assert.Equal(Labels.aU(), Run(disk).GetStatus());
 
             disk.ThreshGB = "30";
             Assert.Equal(Labels.cR(), Severity(Run(disk)));
@@ -39,7 +39,7 @@ namespace DradaFen.Tests
             Write(Disk("D", 50));
             entry = Run(disk);
             Assert.Equal(Labels.cR(), Severity(entry));
-            Assert.Equal(Labels.De(), entry.GetChildren()[0].GetMessage());
+            Assert.Equal(Labels.De(), entry.GetChecks()[0].GetMessage());
         }
 
         [Fact]
@@ -51,7 +51,7 @@ namespace DradaFen.Tests
                 Write(Q(Query(Labels.Dg()), O(Labels.DH(), 10000, Labels.Dh(), freeKb)));
                 var entry = Run(memory);
                 Assert.Equal(severity, Severity(entry));
-                Assert.Equal(severity == Labels.cR() ? 1 : 0, entry.GetTags().Count);
+                Assert.Equal(severity == Labels.cR() ? 1 : 0, entry.GetProblems().Count);
             }
             memory.ThreshPct = "95";
             Write(Q(Query(Labels.Dg()), O(Labels.DH(), 10000, Labels.Dh(), 1000)));
@@ -73,7 +73,7 @@ namespace DradaFen.Tests
             WriteCpu(10);
             var entry = await check;
             Assert.Equal(Labels.cs(), Severity(entry));
-            Assert.Equal("95" + Labels.DN(), entry.GetChildren()[0].GetMessage());
+            Assert.Equal("95" + Labels.DN(), entry.GetChecks()[0].GetMessage());
 
             Assert.Equal(Labels.cw(), Severity(Run(cpu)));
         }
@@ -84,17 +84,17 @@ namespace DradaFen.Tests
             var service = new MonCfg { Type = Labels.cQ(), ServiceName = "Spooler" };
             Write(Service("Spooler", Labels.DQ()));
             var entry = Run(service);
-            Assert.Equal(Labels.aU(), entry.GetKind());
+            Assert.Equal(Labels.aU(), entry.GetStatus());
 
             Write(Service("Spooler", "Stopped"));
             entry = Run(service);
             Assert.Equal(Labels.cR(), Severity(entry));
-            Assert.Equal(new[] { Labels.Dq() + "Spooler" + Labels.DR() + "Stopped" }, entry.GetTags());
+            Assert.Equal(new[] { Labels.Dq() + "Spooler" + Labels.DR() + "Stopped" }, entry.GetProblems());
 
             Write(Service("Other", Labels.DQ()));
             entry = Run(service);
             Assert.Equal(Labels.cR(), Severity(entry));
-            Assert.Equal(new[] { Labels.Dq() + "Spooler" + Labels.Dr() }, entry.GetTags());
+            Assert.Equal(new[] { Labels.Dq() + "Spooler" + Labels.Dr() }, entry.GetProblems());
         }
 
         private static System.Xml.Linq.XElement Threads(uint processId, params bool[] waiting) =>
@@ -110,12 +110,12 @@ namespace DradaFen.Tests
             Write();
             var entry = Run(process);
             Assert.Equal(Labels.cR(), Severity(entry));
-            Assert.Equal(new[] { Labels.Dw() + "app.exe" + Labels.DX() }, entry.GetTags());
+            Assert.Equal(new[] { Labels.Dw() + "app.exe" + Labels.DX() }, entry.GetProblems());
 
             Write(processes, Threads(10, true, true), Threads(20, true));
             entry = Run(process);
             Assert.Equal(Labels.cR(), Severity(entry));
-            Assert.Equal(new[] { Labels.Dw() + "app.exe" + Labels.DY() }, entry.GetTags());
+            Assert.Equal(new[] { Labels.Dw() + "app.exe" + Labels.DY() }, entry.GetProblems());
 
             Write(processes, Threads(10, true, true), Threads(20, true, false));
             Assert.Equal(Labels.cs(), Severity(Run(process)));
@@ -134,10 +134,10 @@ namespace DradaFen.Tests
                 Monitors = { new MonCfg { Type = Labels.cG() }, new MonCfg { Type = Labels.cp(), Drive = "C" } }
             };
             var entry = MonitorChecks.CheckService(server, "gone", new ConcurrentDictionary<string, CheckResult>(), new Dictionary<string, DateTime>(), DateTime.Now);
-            Assert.Equal(Labels.cV(), entry.GetKind());
-            Assert.Equal(new[] { Labels.cR(), Labels.cu() }, entry.GetChildren().Select(c => c.GetSeverity()));
-            Assert.Equal(Labels.cz(), entry.GetChildren()[1].GetMessage());
-            Assert.Equal(new[] { Labels.cv() }, entry.GetTags());
+            Assert.Equal(Labels.cV(), entry.GetStatus());
+            Assert.Equal(new[] { Labels.cR(), Labels.cu() }, entry.GetChecks().Select(c => c.GetSeverity()));
+            Assert.Equal(Labels.cz(), entry.GetChecks()[1].GetMessage());
+            Assert.Equal(new[] { Labels.cv() }, entry.GetProblems());
         }
 
         [Fact]
@@ -146,7 +146,7 @@ namespace DradaFen.Tests
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wmi.xml"));
             var entry = Run(new MonCfg { Type = Labels.cp(), Drive = "C" });
             Assert.Equal(Labels.cR(), Severity(entry));
-            Assert.Equal(new[] { Labels.cZ() + "C" + Labels.DF() }, entry.GetTags());
+            Assert.Equal(new[] { Labels.cZ() + "C" + Labels.DF() }, entry.GetProblems());
             Assert.Equal(Labels.cR(), Severity(Run(new MonCfg { Type = Labels.cQ(), ServiceName = "Spooler" })));
         }
 
@@ -162,25 +162,25 @@ namespace DradaFen.Tests
 
             Write(Service("Spooler", "Stopped"), Disk("C", 5));
             var first = MonitorChecks.CheckService(server, "srv", cache, lastRun, start);
-            foreach (var key in first.GetWarnings()) lastRun[key] = start;
-            Assert.Equal(2, first.GetErrors().Count);
+            foreach (var key in first.GetRefreshedKeys()) lastRun[key] = start;
+            Assert.Equal(2, first.GetCriticalKeys().Count);
 
             Write(Service("Spooler", Labels.DQ()), Disk("C", 90));
             var cached = MonitorChecks.CheckService(server, "srv", cache, lastRun, start.AddMinutes(10));
-            Assert.Equal(Labels.cV(), cached.GetKind());
-            Assert.Empty(cached.GetWarnings());
-            Assert.Contains(Labels.Dn() + "Spooler" + Labels.cr() + "Stopped", cached.GetTags());
+            Assert.Equal(Labels.cV(), cached.GetStatus());
+            Assert.Empty(cached.GetRefreshedKeys());
+            Assert.Contains(Labels.Dn() + "Spooler" + Labels.cr() + "Stopped", cached.GetProblems());
 
-            string serviceKey = first.GetErrors().Single(k => k.EndsWith("Spooler"));
+            string serviceKey = first.GetCriticalKeys().Single(k => k.EndsWith("Spooler"));
             var rechecked = MonitorChecks.CheckServiceCached(server, "srv", new List<string> { serviceKey }, cache, lastRun, start.AddMinutes(10));
-            Assert.Equal(Labels.DQ(), rechecked.GetChildren()[0].GetMessage());
-            Assert.Equal(Labels.cR(), rechecked.GetChildren()[1].GetSeverity());
-            Assert.Equal(Labels.cV(), rechecked.GetKind());
-            Assert.Empty(rechecked.GetTags());
-            Assert.Equal(first.GetErrors().Where(k => k != serviceKey), rechecked.GetErrors());
+            Assert.Equal(Labels.DQ(), rechecked.GetChecks()[0].GetMessage());
+            Assert.Equal(Labels.cR(), rechecked.GetChecks()[1].GetSeverity());
+            Assert.Equal(Labels.cV(), rechecked.GetStatus());
+            Assert.Empty(rechecked.GetProblems());
+            Assert.Equal(first.GetCriticalKeys().Where(k => k != serviceKey), rechecked.GetCriticalKeys());
 
             var due = MonitorChecks.CheckService(server, "srv", cache, lastRun, start.AddHours(2));
-            Assert.Equal(Labels.aU(), due.GetKind());
+            Assert.Equal(Labels.aU(), due.GetStatus());
         }
 
         [Fact]

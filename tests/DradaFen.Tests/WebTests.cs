@@ -13,14 +13,14 @@ namespace DradaFen.Tests
 
         private static string BaseFile(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
 
-        private static HealthEntry Entry(string title, string host, string kind, params string[] problems)
+        private static HealthEntry Entry(string title, string host, string status, params string[] problems)
         {
             var entry = new HealthEntry();
             entry.SetTitle(title);
             entry.SetHost(host);
-            entry.SetKind(kind);
-            entry.SetTags(problems.ToList());
-            entry.SetChildren(new List<CheckResult> { new CheckResult("disk C", "12 free", kind == Labels.aU() ? Labels.cw() : Labels.cR()) });
+            entry.SetStatus(status);
+            entry.SetProblems(problems.ToList());
+            entry.SetChecks(new List<CheckResult> { new CheckResult("disk C", "12 free", status == Labels.aU() ? Labels.cw() : Labels.cR()) });
             return entry;
         }
 
