@@ -364,11 +364,11 @@ namespace Monitoring
             }
         }
 
-        static void Worker(string cfg, string srv, string opt,
+        static void Worker(string serversPath, string historyPath, string settingsPath,
                            ResultCache stats, int secs, string deviceId = "")
         {
             var checkStates = new ConcurrentDictionary<string, CheckResult>();
-            var Downtimes = new Dictionary<string, DateTime>();
+            var lastRunTimes = new Dictionary<string, DateTime>();
             int cycle = 0;
 
             Logger.LogSecondary("[wb]🛡️ מנטר הופעל");
@@ -379,14 +379,14 @@ namespace Monitoring
             while (true)
             {
                 cycle++;
-                if (!File.Exists(cfg))
+                if (!File.Exists(serversPath))
                 {
                     Logger.LogSecondary("[wb]⚠️ קובץ השרתים לא קיים — ממתין...");
                     Thread.Sleep(5000);
                     continue;
                 }
 
-                var smtp = ConfigSerializer.LoadAppSettings(opt).Smtp;
+                var smtp = ConfigSerializer.LoadAppSettings(settingsPath).Smtp;
                 var m = new MailSettings(
                     string.IsNullOrEmpty(smtp.Mode) ? Labels.bs() : smtp.Mode,
                     string.IsNullOrEmpty(smtp.Server) ? SMTP_SERVER : smtp.Server,
@@ -398,7 +398,7 @@ namespace Monitoring
 
                 try
                 {
-                    DoCycle(cfg, srv, m, stats, checkStates, Downtimes);
+                    DoCycle(serversPath, historyPath, m, stats, checkStates, lastRunTimes);
                 }
                 catch (Exception ex)
                 {
@@ -409,15 +409,15 @@ namespace Monitoring
             }
         }
 
-        static void DoCycle(string cfg, string srv,
+        static void DoCycle(string serversPath, string historyPath,
                             MailSettings mail, ResultCache stats,
                             ConcurrentDictionary<string, CheckResult> checkStates,
-                            Dictionary<string, DateTime> Downtimes)
+                            Dictionary<string, DateTime> lastRunTimes)
         {
-            if (stats.TakeChanged()) Downtimes.Clear();
+            if (stats.TakeChanged()) lastRunTimes.Clear();
 
-            var srvs = ConfigSerializer.LoadServers(cfg);
-            var sentAlerts = ConfigSerializer.LoadTimestamps(srv);
+            var srvs = ConfigSerializer.LoadServers(serversPath);
+            var sentAlerts = ConfigSerializer.LoadTimestamps(historyPath);
             var lic = LicenseManager.LoadLicense();
             int maxP = lic?.GetMaxServers() > 0 ? lic.GetMaxServers() : 5;
             if (srvs.Count > maxP) srvs = srvs.Take(maxP).ToList();
@@ -430,14 +430,14 @@ namespace Monitoring
                 s =>
                 {
                     string tg = s.Name + "_" + s.IP;
-                    try { bag.Add(MonitorChecks.CheckService(s, tg, checkStates, Downtimes, now)); }
+                    try { bag.Add(MonitorChecks.CheckService(s, tg, checkStates, lastRunTimes, now)); }
                     catch (Exception ex)
                     { Logger.LogSecondary($"[wb]❌ {tg}: {ex.Message}"); }
                 });
 
             foreach (var r in bag)
                 foreach (var n in r.GetRefreshedKeys())
-                    Downtimes[n] = now;
+                    lastRunTimes[n] = now;
 
             foreach (var r in bag)
             {
@@ -456,12 +456,12 @@ namespace Monitoring
                     else if ((DateTime.Now - since).TotalSeconds >= 60d)
                     {
                         Logger.LogSecondary($"[wb]🔄 {r.GetTitle()} — first seen {since:HH:mm:ss}, {(DateTime.Now - since).TotalSeconds:F0}s ago, items: {downNames.Count}");
-                        var sc = ConfigSerializer.LoadServers(cfg).FirstOrDefault(s2 => s2.Name + "_" + s2.IP == k);
+                        var sc = ConfigSerializer.LoadServers(serversPath).FirstOrDefault(s2 => s2.Name + "_" + s2.IP == k);
                         Logger.LogSecondary($"[wb]🔍 config found: {sc != null} for {k}");
                         if (sc != null)
                         {
                             Logger.LogSecondary($"[wb]🔁 Rechecking {r.GetTitle()} ({downNames.Count} items)...");
-                            var rechecked = MonitorChecks.CheckServiceCached(sc, k, downNames, checkStates, Downtimes, now);
+                            var rechecked = MonitorChecks.CheckServiceCached(sc, k, downNames, checkStates, lastRunTimes, now);
                             stats.Update(stats.GetResults().Select(e => e.GetServerKey() == k ? rechecked : e).ToList(), now);
 
                             if (rechecked.GetProblems().Count > 0)
@@ -510,7 +510,7 @@ namespace Monitoring
                             {
                                 Logger.LogSecondary("[wb]✅ " + r.GetTitle() + " — החלמה");
                                 sentAlerts.Remove(kAlert);
-                                foreach (var n in downNames) Downtimes.Remove(n);
+                                foreach (var n in downNames) lastRunTimes.Remove(n);
                                 Logger.LogSecondary("[wb]✅ Recovered: " + r.GetTitle());
                             }
                             stats.Remove(k);
@@ -543,7 +543,7 @@ namespace Monitoring
                 }
             }
 
-            ConfigSerializer.SaveTimestamps(srv, sentAlerts);
+            ConfigSerializer.SaveTimestamps(historyPath, sentAlerts);
             stats.Update(bag.ToList(), now);
         }
 
