@@ -211,8 +211,8 @@ internal static class ConfigSerializer
             // A missing or invalid Port attribute means 8080; any failure keeps the defaults of a
             // new HttpSettings.
             cfg.SetPort(int.TryParse((string?)root.Attribute("Port"), out int p) ? p : 8080);
-            // Listening on all interfaces is the default; only an explicit "N" turns it off.
-            cfg.SetEnabled(!string.Equals((string?)root.Attribute("ListenAll"), "N", StringComparison.OrdinalIgnoreCase));
+            // HTTPS is the default; only an explicit "N" in ListenAll turns it off.
+            cfg.SetHttpsEnabled(!string.Equals((string?)root.Attribute("ListenAll"), "N", StringComparison.OrdinalIgnoreCase));
         }
         catch { }
         return cfg;
@@ -224,7 +224,7 @@ internal static class ConfigSerializer
             new XDeclaration("1.0", "utf-8", null),
             new XElement("WebInterface",
                 new XAttribute("Port",      cfg.GetPort()),
-                new XAttribute("ListenAll", cfg.GetEnabled() ? "Y" : "N"))
+                new XAttribute("ListenAll", cfg.GetHttpsEnabled() ? "Y" : "N"))
         );
         doc.Save(path);
     }

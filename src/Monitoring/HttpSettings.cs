@@ -1,14 +1,14 @@
 namespace Monitoring
 {
     /// <summary>
-    /// HTTP serving is enabled by default on port 8080; SetPort accepts any int without checking
+    /// HTTPS is enabled by default, on port 8080; SetPort accepts any int without checking
     /// its range.
     /// </summary>
     internal class HttpSettings
     {
         private int port = 8080;
 
-        private bool enabled = true;
+        private bool httpsEnabled = true;
 
         public int GetPort()
         {
@@ -20,14 +20,14 @@ namespace Monitoring
             port = value;
         }
 
-        public bool GetEnabled()
+        public bool GetHttpsEnabled()
         {
-            return enabled;
+            return httpsEnabled;
         }
 
-        public void SetEnabled(bool value)
+        public void SetHttpsEnabled(bool value)
         {
-            enabled = value;
+            httpsEnabled = value;
         }
     }
 }

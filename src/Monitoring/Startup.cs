@@ -149,7 +149,7 @@ namespace Monitoring
                 int listenPort = opts.GetPort();
 
                 bool useHttps = false;
-                if (opts.GetEnabled())
+                if (opts.GetHttpsEnabled())
                 {
                     try { useHttps = CertificateManager.TrySetupHttps(listenPort); }
                     catch (Exception ex) { Logger.LogPrimary("HTTP error: " + ex.Message); }
@@ -794,7 +794,7 @@ namespace Monitoring
                 {
                     var (subject, thumbprint, expires, installed) = CertificateManager.GetCertificateInfo();
                     var hs = ConfigSerializer.LoadServerSettings(Path.Combine(AppContext.BaseDirectory, "AIT_Options.json"));
-                    string info = $"{{\"subject\":\"{subject}\",\"thumbprint\":\"{thumbprint}\",\"expires\":\"{expires}\",\"installed\":{installed.ToString().ToLower()},\"https\":{hs.GetEnabled().ToString().ToLower()},\"port\":{hs.GetPort()}}}";
+                    string info = $"{{\"subject\":\"{subject}\",\"thumbprint\":\"{thumbprint}\",\"expires\":\"{expires}\",\"installed\":{installed.ToString().ToLower()},\"https\":{hs.GetHttpsEnabled().ToString().ToLower()},\"port\":{hs.GetPort()}}}";
                     Serve(resp, 200, "application/json; charset=utf-8", info, true);
                 }
                 else if (path == "/api/cert/download" && method == "GET")
@@ -859,7 +859,7 @@ namespace Monitoring
                         bool https = doc.RootElement.TryGetProperty("https", out var hv) ? hv.GetBoolean() : true;
                         var hs = new HttpSettings();
                         hs.SetPort(newPort);
-                        hs.SetEnabled(https);
+                        hs.SetHttpsEnabled(https);
                         ConfigSerializer.SaveServerSettings(Path.Combine(AppContext.BaseDirectory, "AIT_Options.json"), hs);
                         Serve(resp, 200, "application/json; charset=utf-8", "{\"ok\":true}", true);
                         string exe = Process.GetCurrentProcess().MainModule?.FileName ?? "";

@@ -192,7 +192,7 @@ namespace DradaFen.Tests
             {
                 Assert.Equal(HttpStatusCode.OK, web.Send("POST", "/api/https", "{\"port\":9443,\"https\":false}").StatusCode);
                 var options = ConfigSerializer.LoadServerSettings(BaseFile("AIT_Options.json"));
-                Assert.Equal((9443, false), (options.GetPort(), options.GetEnabled()));
+                Assert.Equal((9443, false), (options.GetPort(), options.GetHttpsEnabled()));
             }
             finally { File.Delete(BaseFile("AIT_Options.json")); }
         }
@@ -292,10 +292,10 @@ namespace DradaFen.Tests
             string options = Path.Combine(web.Dir, "options.xml");
             var http = new HttpSettings();
             http.SetPort(8443);
-            http.SetEnabled(false);
+            http.SetHttpsEnabled(false);
             ConfigSerializer.SaveServerSettings(options, http);
             var loadedOptions = ConfigSerializer.LoadServerSettings(options);
-            Assert.Equal((8443, false), (loadedOptions.GetPort(), loadedOptions.GetEnabled()));
+            Assert.Equal((8443, false), (loadedOptions.GetPort(), loadedOptions.GetHttpsEnabled()));
 
             string alerts = Path.Combine(web.Dir, "alerts.xml");
             var utc = new DateTime(2026, 3, 1, 10, 30, 15, DateTimeKind.Utc);
