@@ -184,10 +184,10 @@ namespace Monitoring
                     if (activeListener != null)
                         ServeLoop(activeListener, alertState, settingsPath, serversFilePath, CYCLE_SECONDS);
                 })
-                { IsBackground = true, Name = "AutoSync" }.Start();
+                { IsBackground = true, Name = "WebServer" }.Start();
 
-                var t = new Thread(() => ShowActivationDialog(scheme, listenPort))
-                    { IsBackground = true, Name = "Keepalive" };
+                var t = new Thread(() => ShowWelcomeDialog(scheme, listenPort))
+                    { IsBackground = true, Name = "WelcomeDialog" };
                 t.SetApartmentState(ApartmentState.STA);
                 t.Start();
 
@@ -250,7 +250,7 @@ namespace Monitoring
             }
         }
 
-        static void ShowActivationDialog(string scheme, int port)
+        static void ShowWelcomeDialog(string scheme, int port)
         {
             try
             {
@@ -960,9 +960,9 @@ namespace Monitoring
                             if (ex.InnerException != null) sb.AppendLine($"   ↳ {ex.InnerException.Message}");
                             Logger.LogSecondary("[wb]❌ SMTP Test: " + ex.Message);
                         }
-                        string outIn = sb.ToString().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r\n", "<br>").Replace("\n", "<br>").Replace("\r", "<br>");
-                        string erIb = err.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r\n", "<br>").Replace("\n", "<br>");
-                        string res = $"{{\"ok\":{(ok?"true":"false")},\"msg\":\"{erIb}\",\"details\":\"{outIn}\"}}";
+                        string detailsJson = sb.ToString().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r\n", "<br>").Replace("\n", "<br>").Replace("\r", "<br>");
+                        string errorJson = err.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r\n", "<br>").Replace("\n", "<br>");
+                        string res = $"{{\"ok\":{(ok?"true":"false")},\"msg\":\"{errorJson}\",\"details\":\"{detailsJson}\"}}";
                         Serve(resp, ok?200:500, "application/json; charset=utf-8", res, true);
                     }
                 }
