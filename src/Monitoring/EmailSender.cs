@@ -11,7 +11,6 @@ using DradaFen;
 
 namespace Monitoring
 {
-    // Email
     internal static class EmailSender
     {
         /// <summary>

@@ -10,7 +10,6 @@ using DradaFen;
 
 namespace Monitoring
 {
-    // Monitoring
     internal static class MonitorChecks
     {
         /// <summary>
@@ -204,7 +203,7 @@ namespace Monitoring
             return (value ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
         }
 
-        // Esegue query WMI remota e restituisce la collezione di risultati
+        // Runs a WMI query on the remote host and returns the result collection
         private static ManagementObjectCollection QueryWmi(string address, string className, string? @where = null)
         {
             ManagementScope scope = new ManagementScope(Labels.CP() + address + Labels.cX());
@@ -284,9 +283,9 @@ namespace Monitoring
             {
                 int firstLoad = 0, secondLoad = 0;
                 // Two samples one second apart; with several rows only the last one read is kept.
-                foreach (ManagementBaseObject cpu in QueryWmi(address, Labels.Dk(), Labels.DL())) firstLoad = (int)Convert.ToUInt64(((ManagementObject)cpu)[Labels.Dl()]);
+                foreach (ManagementBaseObject cpu in QueryWmi(address, Labels.Dk(), Labels.DL())) firstLoad = (int)Convert.ToUInt64(cpu[Labels.Dl()]);
                 Thread.Sleep(1000);
-                foreach (ManagementBaseObject cpu in QueryWmi(address, Labels.Dk(), Labels.DL())) secondLoad = (int)Convert.ToUInt64(((ManagementObject)cpu)[Labels.Dl()]);
+                foreach (ManagementBaseObject cpu in QueryWmi(address, Labels.Dk(), Labels.DL())) secondLoad = (int)Convert.ToUInt64(cpu[Labels.Dl()]);
                 int peak = Math.Max(firstLoad, secondLoad);
                 int threshold = int.TryParse(monitor.ThreshPct, out int parsed) ? parsed : 85;
                 // Critical needs both samples at or above the limit, so one spike only warns;
@@ -313,7 +312,7 @@ namespace Monitoring
                 {
                     // A missing state value is replaced by a fallback label and then counts as not
                     // running.
-                    string state = ((ManagementObject)service)[Labels.DP()]?.ToString() ?? Labels.Dp();
+                    string state = service[Labels.DP()]?.ToString() ?? Labels.Dp();
                     if (state != Labels.DQ()) problems.Add(Labels.Dq() + monitor.ServiceName + Labels.DR() + state);
                     return new CheckResult(name, state, state == Labels.DQ() ? Labels.cw() : Labels.cR());
                 }

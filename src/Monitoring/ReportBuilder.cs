@@ -82,11 +82,10 @@ namespace Monitoring
             List<HealthEntry> sorted = entries.OrderBy(delegate (HealthEntry entry)
             {
                 string status = entry.GetStatus();
-                string criticalStatus = Labels.cV();
                 int rank;
-                if (!(status == criticalStatus))
+                if (status != Labels.cV())
                 {
-                    if (!(status == Labels.au()))
+                    if (status != Labels.au())
                     {
                         rank = 2;
                     }
@@ -159,9 +158,9 @@ namespace Monitoring
                 WriteIndented = false,
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase
             };
-            string value = JsonSerializer.Serialize(servers, options);
-            string value2 = JsonSerializer.Serialize(settings, options);
-            return Labels.eL() + value + Labels.el() + value2 + Labels.eM();
+            string serversJson = JsonSerializer.Serialize(servers, options);
+            string settingsJson = JsonSerializer.Serialize(settings, options);
+            return Labels.eL() + serversJson + Labels.el() + settingsJson + Labels.eM();
         }
         /// <summary>
         /// The JSON field names do not follow the counts: "total" counts Labels.aU() entries and
@@ -178,16 +177,12 @@ namespace Monitoring
                 enabledCount = entries.Count,
                 servers = entries.Select(delegate (HealthEntry entry)
                 {
-                    string title = entry.GetTitle();
-                    string host = entry.GetHost();
-                    string status = entry.GetStatus();
-                    DateTime checkedAt = entry.GetLastChecked();
                     return new
                     {
-                        name = title,
-                        ip = host,
-                        status = status,
-                        lastOffline = ((checkedAt != default(DateTime)) ? entry.GetLastChecked().ToString(Labels.dx()) : null),
+                        name = entry.GetTitle(),
+                        ip = entry.GetHost(),
+                        status = entry.GetStatus(),
+                        lastOffline = ((entry.GetLastChecked() != default(DateTime)) ? entry.GetLastChecked().ToString(Labels.dx()) : null),
                         offlineReasons = entry.GetProblems(),
                         alerts = entry.GetChecks().Select((CheckResult check) => new
                         {
