@@ -204,13 +204,13 @@ namespace Monitoring
         }
 
         // Runs a WMI query on the remote host and returns the result collection
-        private static ManagementObjectCollection QueryWmi(string address, string className, string? @where = null)
+        private static ManagementObjectCollection QueryWmi(string address, string className, string? where = null)
         {
             ManagementScope scope = new ManagementScope(Labels.CP() + address + Labels.cX());
             // Connects explicitly so connection failures surface here and land in the caller's
             // catch.
             scope.Connect();
-            string query = @where == null ? Labels.cx() + className : Labels.cx() + className + Labels.cY() + @where;
+            string query = where == null ? Labels.cx() + className : Labels.cx() + className + Labels.cY() + where;
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query));
             return searcher.Get();
         }

@@ -387,7 +387,7 @@ namespace Monitoring
                 }
 
                 var smtp = ConfigSerializer.LoadAppSettings(settingsPath).Smtp;
-                var m = new MailSettings(
+                var mail = new MailSettings(
                     string.IsNullOrEmpty(smtp.Mode) ? Labels.bs() : smtp.Mode,
                     string.IsNullOrEmpty(smtp.Server) ? SMTP_SERVER : smtp.Server,
                     smtp.Port > 0 ? smtp.Port : SMTP_PORT,
@@ -398,7 +398,7 @@ namespace Monitoring
 
                 try
                 {
-                    DoCycle(serversPath, historyPath, m, stats, checkStates, lastRunTimes);
+                    DoCycle(serversPath, historyPath, mail, stats, checkStates, lastRunTimes);
                 }
                 catch (Exception ex)
                 {
@@ -429,10 +429,10 @@ namespace Monitoring
                 new ParallelOptions { MaxDegreeOfParallelism = 20 },
                 s =>
                 {
-                    string tg = s.Name + "_" + s.IP;
-                    try { bag.Add(MonitorChecks.CheckService(s, tg, checkStates, lastRunTimes, now)); }
+                    string serverKey = s.Name + "_" + s.IP;
+                    try { bag.Add(MonitorChecks.CheckService(s, serverKey, checkStates, lastRunTimes, now)); }
                     catch (Exception ex)
-                    { Logger.LogSecondary($"[wb]❌ {tg}: {ex.Message}"); }
+                    { Logger.LogSecondary($"[wb]❌ {serverKey}: {ex.Message}"); }
                 });
 
             foreach (var r in bag)
