@@ -126,11 +126,11 @@ namespace Monitoring
                     string intervalHtml = (string.IsNullOrEmpty(interval) ? Labels.b() : (Labels.EK() + WebUtility.HtmlEncode(interval) + Labels.Ek()));
                     checksHtml.Append($"{Labels.EL()}{severityClass}{Labels.El()}{WebUtility.HtmlEncode(check.GetName())}{Labels.EM()}{message}{Labels.Ek()}{intervalHtml}{Labels.Ek()}");
                 }
-                string tagsHtml = ((entry.GetProblems().Count <= 0) ? Labels.b() : (Labels.Em() + string.Join(Labels.b(), entry.GetProblems().Select((string tag) => Labels.Gf() + WebUtility.HtmlEncode(tag) + Labels.GG())) + Labels.EN()));
+                string problemsHtml = ((entry.GetProblems().Count <= 0) ? Labels.b() : (Labels.Em() + string.Join(Labels.b(), entry.GetProblems().Select((string problem) => Labels.Gf() + WebUtility.HtmlEncode(problem) + Labels.GG())) + Labels.EN()));
                 string hostNameHtml = (string.IsNullOrEmpty(entry.HostName) ? Labels.b() : (Labels.En() + WebUtility.HtmlEncode(entry.HostName) + Labels.Ek()));
                 // The whole URL is percent-escaped, so ':' and '/' are encoded as well.
                 string iconHtml = (string.IsNullOrEmpty(entry.Icon) ? Labels.b() : (Labels.EO() + Uri.EscapeDataString(entry.Icon) + Labels.Eo()));
-                rows.Append($"{Labels.EP()}{statusClass}{Labels.Ep()}{statusClass}{Labels.EQ()}{entry.GetStatus()}{Labels.Eq()}{(string.IsNullOrEmpty(entry.Icon) ? Labels.ER() : Labels.Er())}{Labels.ES()}{iconHtml}{Labels.Es()}{WebUtility.HtmlEncode(entry.GetTitle())}{Labels.ET()}{WebUtility.HtmlEncode(entry.GetHost())}{Labels.Ek()}{hostNameHtml}{Labels.Et()}{entry.GetLastChecked().ToString(Labels.aD())}{Labels.EU()}{tagsHtml}{Labels.Eu()}{checksHtml}{Labels.EV()}");
+                rows.Append($"{Labels.EP()}{statusClass}{Labels.Ep()}{statusClass}{Labels.EQ()}{entry.GetStatus()}{Labels.Eq()}{(string.IsNullOrEmpty(entry.Icon) ? Labels.ER() : Labels.Er())}{Labels.ES()}{iconHtml}{Labels.Es()}{WebUtility.HtmlEncode(entry.GetTitle())}{Labels.ET()}{WebUtility.HtmlEncode(entry.GetHost())}{Labels.Ek()}{hostNameHtml}{Labels.Et()}{entry.GetLastChecked().ToString(Labels.aD())}{Labels.EU()}{problemsHtml}{Labels.Eu()}{checksHtml}{Labels.EV()}");
             }
             string extra = Labels.b();
             string criticalSummary = ((criticalCount <= 0) ? Labels.Ev() : $"{Labels.EW()}{criticalCount}{Labels.Ew()}{((criticalCount > 1) ? Labels.EX() : Labels.b())}{Labels.Ex()}{string.Join(Labels.EY(), sorted.Where((HealthEntry entry) => entry.GetStatus() == Labels.cV()).Select((HealthEntry entry) => WebUtility.HtmlEncode(entry.GetTitle())))}{Labels.Ek()}");
